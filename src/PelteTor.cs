@@ -2,10 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
+using System.Diagnostics;
 using System.Globalization;
+using System.IO;
+using System.Linq;
 using System.Management;
 using System.Net.Http;
+using System.Reflection;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -330,5 +335,189 @@ namespace PelteTor
             {"new_msg",new[]{"ახალი შეტყობინება ხელოსნისგან","Новое сообщение от мастера","New message from the technician"}},
             {"prob_other",new[]{"სხვა","Другое","Other"}},
         };
+    }
+
+    /// <summary>
+    /// The user's settings, kept as JSON in Dir/settings.json. Every public field is saved under its
+    /// own name; a missing or unreadable file, or a missing key, leaves the default.
+    /// </summary>
+    public sealed class Settings
+    {
+        public string Server = "http://localhost:5080", Token = "", Lang = "", Name = "", Phone = "", CPhone = "", CWhatsapp = "", CTelegram = "", CSite = "", SysinfoSentAt = "";
+        public long DeviceId, LastMsgId, LastSeenOutId;
+        public bool Notify = true, TrayHintShown;
+        public static Settings Current { get; private set; } = new Settings();
+        public static string Dir { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PelteTor"); } }
+        static string FilePath { get { return Path.Combine(Dir, "settings.json"); } }
+        static FieldInfo[] Fields { get { return typeof(Settings).GetFields(BindingFlags.Public | BindingFlags.Instance); } }
+        public static void Load()
+        {
+            var s = new Settings();
+            try
+            {
+                var d = Json.Parse(File.ReadAllText(FilePath));
+                foreach (var f in Fields) if (d.ContainsKey(f.Name)) f.SetValue(s, f.FieldType == typeof(long) ? d.Num(f.Name) : f.FieldType == typeof(bool) ? (object)d.Bool(f.Name) : d.Str(f.Name));
+            }
+            catch { }
+            Current = s;
+        }
+        public void Save() { try { Directory.CreateDirectory(Dir); File.WriteAllText(FilePath, Json.Stringify(Fields.ToDictionary(f => f.Name, f => f.GetValue(this)))); } catch { } }
+    }
+
+    public sealed class InfoRow
+    {
+        public string Key { get; set; }
+        public string Icon { get; set; }
+        public string Label { get; set; }
+        public string Value { get; set; }
+    }
+
+    public static class Theme
+    {
+        // One light palette; the window keeps WPF's default background.
+        const string Xaml = @"<ResourceDictionary xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml'>
+  <SolidColorBrush x:Key='Text' Color='#1F2328'/>
+  <SolidColorBrush x:Key='Text3' Color='#6B7280'/>
+  <SolidColorBrush x:Key='Line' Color='#E3E6EA'/>
+  <SolidColorBrush x:Key='BubbleIn' Color='#F3F4F6'/>
+  <LinearGradientBrush x:Key='AccentGrad' StartPoint='0,0' EndPoint='1,1'><GradientStop Color='#2563EB' Offset='0'/><GradientStop Color='#7C3AED' Offset='1'/></LinearGradientBrush>
+  <Style x:Key='Chip' TargetType='RadioButton'>
+    <Setter Property='Padding' Value='14,6'/>
+    <Setter Property='Margin' Value='0,0,6,6'/>
+    <Setter Property='Cursor' Value='Hand'/>
+    <Setter Property='Foreground' Value='{DynamicResource Text}'/>
+    <Setter Property='Template'><Setter.Value><ControlTemplate TargetType='RadioButton'>
+      <Border x:Name='B' CornerRadius='15' Padding='{TemplateBinding Padding}' Background='Transparent' BorderBrush='{DynamicResource Line}' BorderThickness='1'>
+        <ContentPresenter HorizontalAlignment='Center' VerticalAlignment='Center'/>
+      </Border>
+      <ControlTemplate.Triggers>
+        <Trigger Property='IsMouseOver' Value='True'><Setter TargetName='B' Property='Background' Value='{DynamicResource BubbleIn}'/></Trigger>
+        <Trigger Property='IsChecked' Value='True'><Setter TargetName='B' Property='Background' Value='{DynamicResource AccentGrad}'/><Setter TargetName='B' Property='BorderBrush' Value='Transparent'/><Setter Property='Foreground' Value='White'/></Trigger>
+      </ControlTemplate.Triggers>
+    </ControlTemplate></Setter.Value></Setter>
+  </Style>
+</ResourceDictionary>";
+        public static void Apply() { Application.Current.Resources.MergedDictionaries.Add((ResourceDictionary)System.Windows.Markup.XamlReader.Parse(Xaml)); }
+        public static bool IsDark()
+        {
+            try { using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize")) return k != null && k.GetValue("AppsUseLightTheme") is int v && v == 0; }
+            catch { return false; }
+        }
+    }
+
+    public static class SysInfo
+    {
+        public static readonly Dictionary<string, string> Icons = new Dictionary<string, string>
+        {
+            {"model","\uE977"},{"os","\uE770"},{"cpu","\uE950"},{"ram","\uE964"},{"gpu","\uE7F4"},{"disks","\uEDA2"},{"drives","\uE965"},{"antivirus","\uEA18"},
+            {"battery","\uE83F"},{"screen","\uE7FB"},{"uptime","\uE823"},{"machine","\uE968"},{"user","\uE77B"},{"board","\uE964"},{"bios","\uE713"},{"serial","\uE8EC"},
+        };
+        static List<ManagementBaseObject> Wmi(string cls, string scope = @"root\CIMV2") { using (var q = new ManagementObjectSearcher(scope, "SELECT * FROM " + cls)) return q.Get().Cast<ManagementBaseObject>().ToList(); }
+        // Every instance's text, trimmed, blanks and repeats left out, joined with "; ".
+        static string W(string cls, Func<ManagementBaseObject, string> f, string scope = @"root\CIMV2") { return string.Join("; ", Wmi(cls, scope).Select(o => f(o).Trim()).Where(x => x.Length > 0).Distinct()); }
+        static string P(ManagementBaseObject o, string name) { return (Convert.ToString(o[name], CultureInfo.InvariantCulture) ?? "").Trim(); }
+        static string Gb(object bytes) { return (Convert.ToDouble(bytes, CultureInfo.InvariantCulture) / 1073741824).ToString("0.#", CultureInfo.InvariantCulture); }
+        public static string OsShort() { try { var o = Wmi("Win32_OperatingSystem")[0]; return P(o, "Caption").Replace("Microsoft ", "") + " " + P(o, "Version"); } catch { return Environment.OSVersion.VersionString; } }
+        /// <summary>
+        /// Each detail is read on its own: one that fails or comes back empty (no WMI, no battery)
+        /// drops only its row. Keys match the si_* texts and appear at most once.
+        /// </summary>
+        public static List<KeyValuePair<string, string>> Collect()
+        {
+            var r = new List<KeyValuePair<string, string>>();
+            Action<string, Func<string>> add = (k, f) => { try { string v = f(); if (!string.IsNullOrWhiteSpace(v)) r.Add(new KeyValuePair<string, string>(k, v.Trim())); } catch { } };
+            add("model", () => W("Win32_ComputerSystem", o => P(o, "Manufacturer") + " " + P(o, "Model")));
+            add("os", () => OsShort() + (Environment.Is64BitOperatingSystem ? ", 64-bit" : ", 32-bit"));
+            add("cpu", () => W("Win32_Processor", o => P(o, "Name")));
+            add("ram", () => W("Win32_ComputerSystem", o => Gb(o["TotalPhysicalMemory"]) + " GB"));
+            add("gpu", () => W("Win32_VideoController", o => P(o, "Name")));
+            add("disks", () => string.Join("; ", DriveInfo.GetDrives().Where(d => d.IsReady && d.DriveType == DriveType.Fixed).Select(d => d.Name.TrimEnd('\\') + " " + Gb(d.AvailableFreeSpace) + " / " + Gb(d.TotalSize) + " GB")));
+            add("drives", () => W("Win32_DiskDrive", o => P(o, "Model") + (o["Size"] == null ? "" : ", " + Gb(o["Size"]) + " GB")));
+            add("antivirus", () => W("AntiVirusProduct", o => P(o, "displayName"), @"root\SecurityCenter2"));
+            add("battery", () => W("Win32_Battery", o => P(o, "EstimatedChargeRemaining") + "%"));
+            add("screen", () => string.Join("; ", WinForms.Screen.AllScreens.Select(s => s.Bounds.Width + "×" + s.Bounds.Height)));
+            add("uptime", () => { var t = TimeSpan.FromSeconds(Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency); return Loc.F("uptime_fmt", t.Days, t.Hours, t.Minutes); });
+            add("machine", () => Environment.MachineName);
+            add("user", () => Environment.UserName);
+            add("board", () => W("Win32_BaseBoard", o => P(o, "Manufacturer") + " " + P(o, "Product")));
+            add("bios", () => W("Win32_BIOS", o => P(o, "Manufacturer") + " " + P(o, "SMBIOSBIOSVersion")));
+            add("serial", () => W("Win32_BIOS", o => P(o, "SerialNumber")));
+            return r;
+        }
+    }
+
+    public static class Screenshot
+    {
+        /// <summary>The whole virtual screen, every monitor, as JPEG bytes.</summary>
+        public static byte[] CaptureJpeg()
+        {
+            Rectangle b = WinForms.SystemInformation.VirtualScreen;
+            using (var bmp = new Bitmap(b.Width, b.Height))
+            using (var ms = new MemoryStream())
+            {
+                using (var g = Graphics.FromImage(bmp)) g.CopyFromScreen(b.X, b.Y, 0, 0, b.Size);
+                bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
+                return ms.ToArray();
+            }
+        }
+    }
+
+    public static class Updater
+    {
+        public static string LatestVersion, LatestUrl, LatestSha;
+        static Version V(string s) { Version v; return Version.TryParse(s, out v) ? new Version(v.Major, v.Minor, Math.Max(0, v.Build), Math.Max(0, v.Revision)) : null; }
+        public static bool Available { get { return V(LatestVersion) > V(App.Version); } }
+        /// <summary>
+        /// Downloads LatestUrl into the temporary folder and starts it, only when its SHA-256 matches
+        /// LatestSha. A mismatch or any error gives false and starts nothing.
+        /// </summary>
+        public static async Task<bool> DownloadAndRun()
+        {
+            try
+            {
+                byte[] data = await Api.Client.GetByteArrayAsync(LatestUrl).ConfigureAwait(false);
+                string sha;
+                using (var h = System.Security.Cryptography.SHA256.Create()) sha = BitConverter.ToString(h.ComputeHash(data)).Replace("-", "");
+                if (!string.Equals(sha, LatestSha, StringComparison.OrdinalIgnoreCase)) return false;
+                string path = Path.Combine(Path.GetTempPath(), Path.GetFileName(new Uri(LatestUrl).LocalPath));
+                File.WriteAllBytes(path, data);
+                Process.Start(path);
+                return true;
+            }
+            catch { return false; }
+        }
+    }
+
+    public static class RemoteHelp
+    {
+        const string Url = "https://github.com/rustdesk/rustdesk/releases/download/1.4.9/rustdesk-1.4.9-x86_64.exe";
+        static string Saved { get { return Path.Combine(Settings.Dir, "rustdesk.exe"); } }
+        /// <summary>The RustDesk that Download saved, else an installed one under Program Files, else null.</summary>
+        public static string Find()
+        {
+            var dirs = new[] { Environment.GetEnvironmentVariable("ProgramW6432"), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) };
+            return new[] { Saved }.Concat(dirs.Where(d => !string.IsNullOrEmpty(d)).Select(d => Path.Combine(d, "RustDesk", "rustdesk.exe"))).FirstOrDefault(File.Exists);
+        }
+        public static async Task<string> Download(IProgress<int> progress)
+        {
+            Directory.CreateDirectory(Settings.Dir);
+            string part = Saved + ".part";
+            using (var res = await Api.Client.GetAsync(Url, HttpCompletionOption.ResponseHeadersRead))
+            {
+                res.EnsureSuccessStatusCode();
+                long total = res.Content.Headers.ContentLength ?? 0, done = 0;
+                using (var src = await res.Content.ReadAsStreamAsync())
+                using (var dst = File.Create(part))
+                {
+                    var buf = new byte[81920]; int n;
+                    while ((n = await src.ReadAsync(buf, 0, buf.Length)) > 0) { await dst.WriteAsync(buf, 0, n); done += n; if (total > 0) progress?.Report((int)(done * 100 / total)); }
+                }
+            }
+            // Only a whole download takes the name that Find looks for.
+            if (File.Exists(Saved)) File.Delete(Saved);
+            File.Move(part, Saved);
+            return Saved;
+        }
+        public static void Start(string exe) { Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(exe) }); }
     }
 }
