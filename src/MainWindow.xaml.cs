@@ -176,9 +176,9 @@ namespace PelteTor
             MaxBtn.ToolTip = Loc.T(WindowState == WindowState.Maximized ? "restore" : "maximize");
             RemoteSteps.ItemsSource = new[]
             {
-                new InfoRow { Icon = "1", Label = Loc.T(""), Value = Loc.T("") },
-                new InfoRow { Icon = "2", Label = Loc.T(""), Value = Loc.T("") },
-                new InfoRow { Icon = "3", Label = Loc.T(""), Value = Loc.T("") },
+                new InfoRow { Icon = "1", Label = Loc.T("rs1_t"), Value = Loc.T("rs1_d") },
+                new InfoRow { Icon = "2", Label = Loc.T("rs2_t"), Value = Loc.T("rs2_d") },
+                new InfoRow { Icon = "3", Label = Loc.T("rs3_t"), Value = Loc.T("rs3_d") },
             };
             // Если данные о компьютере уже собраны, перерисовываем их с новыми подписями.
             if (_pcData.Count > 0) ShowPcRows();
