@@ -33,6 +33,9 @@ var problems = new (string Key, string Ka, string Ru, string En)[]
 };
 var devices = new Dictionary<long, Device>();
 var messages = new List<Message>();
+// Message ids start from the start time in milliseconds, so they keep rising across restarts as a
+// real backend's do, and the program's "after" cursor still finds the new ones.
+long firstId = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 var gate = new object();
 string shots = Path.Combine(Path.GetTempPath(), "peltetor-stub-shots");
 
@@ -106,7 +109,7 @@ app.MapPost("/api/app/messages", async (HttpContext c) =>
     var b = await Body(c);
     string body = (string?)b["body"] ?? "", image = (string?)b["image"] ?? "";
     Message m;
-    lock (gate) { m = new Message(messages.Count + 1, d.Id, "in", body, image.Length > 0, DateTime.UtcNow); messages.Add(m); }
+    lock (gate) { m = new Message(firstId + messages.Count, d.Id, "in", body, image.Length > 0, DateTime.UtcNow); messages.Add(m); }
     string shot = "";
     if (m.Image)
     {
@@ -146,7 +149,7 @@ app.MapPost("/api/tech/reply", async (HttpContext c) =>
     lock (gate)
     {
         if (!devices.ContainsKey(device)) return Results.Json(new { ok = false, error = "no such device" }, statusCode: 404);
-        m = new Message(messages.Count + 1, device, "out", (string?)b["body"] ?? "", false, DateTime.UtcNow);
+        m = new Message(firstId + messages.Count, device, "out", (string?)b["body"] ?? "", false, DateTime.UtcNow);
         messages.Add(m);
     }
     Console.WriteLine($"reply {m.Id} to device {device}: {m.Body}");
