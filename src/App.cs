@@ -103,11 +103,7 @@ namespace PelteTor
                 // UI-thread exceptions are logged and swallowed so the tray app keeps running.
                 a.Handled = true;
             };
-            AppDomain.CurrentDomain.UnhandledException += delegate (object s, UnhandledExceptionEventArgs a)
-            {
-                LogError(a.ExceptionObject as Exception);
-            };
-            TaskScheduler.UnobservedTaskException += delegate (object s, UnobservedTaskExceptionEventArgs a) { a.SetObserved(); };
+            TaskScheduler.UnobservedTaskException += delegate (object s, UnobservedTaskExceptionEventArgs a) { LogError(a.Exception); a.SetObserved(); };
 
             Settings.Load();
             // An empty saved language falls back to the system language.

@@ -459,8 +459,8 @@ namespace PelteTor
             _pcLoaded = true;
             PcStatus.Text = Loc.T("pc_loading");
             try { _pcData = await Task.Run(() => SysInfo.Collect()); }
-            catch { _pcData = new List<KeyValuePair<string, string>>(); }
-            PcStatus.Text = "";
+            catch { _pcData = new List<KeyValuePair<string, string>>(); _pcLoaded = false; }
+            PcStatus.Text = _pcLoaded ? "" : Loc.T("pc_error");
             ShowPcRows();
         }
 
@@ -575,14 +575,18 @@ namespace PelteTor
             UpdateBar.Visibility = Visibility.Visible;
         }
 
+        private bool _updating;
+
         private async void Update_Click(object sender, RoutedEventArgs e)
         {
+            if (_updating) return;
+            _updating = true;
             var btn = (Button)sender;
             btn.IsEnabled = false;
             UpdateText.Text = Loc.T("updating");
             UpdStatus.Text = Loc.T("updating");
             if (await Updater.DownloadAndRun()) A.ExitApp();
-            else { UpdateText.Text = Loc.T("upd_error"); UpdStatus.Text = Loc.T("upd_error"); btn.IsEnabled = true; }
+            else { UpdateText.Text = Loc.T("upd_error"); UpdStatus.Text = Loc.T("upd_error"); btn.IsEnabled = CheckUpd.IsEnabled = true; _updating = false; }
         }
 
         private async void CheckUpdate_Click(object sender, RoutedEventArgs e)
@@ -603,7 +607,7 @@ namespace PelteTor
                 if (Updater.Available) { ShowUpdateBar(); UpdStatus.Text = Loc.F("update_avail", Updater.LatestVersion); Update_Click(sender, e); }
                 else UpdStatus.Text = Loc.T("upd_latest");
             }
-            finally { CheckUpd.IsEnabled = true; }
+            finally { CheckUpd.IsEnabled = !_updating; }
         }
 
         // DwmSetWindowAttribute для скруглённых углов и тёмного заголовка

@@ -291,6 +291,7 @@ namespace PelteTor
             {"pc_sent",new[]{"მონაცემები გაიგზავნა ✓","Данные отправлены ✓","Details sent ✓"}},
             {"pc_copied",new[]{"დაკოპირდა ✓","Скопировано ✓","Copied ✓"}},
             {"pc_loading",new[]{"ინფორმაციას ვაგროვებთ…","Собираем сведения…","Collecting information…"}},
+            {"pc_error",new[]{"ინფორმაციის შეგროვება ვერ მოხერხდა.","Не удалось собрать сведения.","Could not collect the information."}},
             {"copy",new[]{"კოპირება","Копировать","Copy"}},
             {"refresh",new[]{"განახლება","Обновить","Refresh"}},
             {"si_model",new[]{"მოდელი","Модель","Model"}},{"si_os",new[]{"Windows","Windows","Windows"}},{"si_cpu",new[]{"პროცესორი","Процессор","Processor"}},
