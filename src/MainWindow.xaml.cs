@@ -41,8 +41,8 @@ namespace PelteTor
                 try
                 {
                     var h = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-                    int dark = 2; DwmSetWindowAttribute(h, 33, ref dark, 4); // скруглённые углы
-                    if (Theme.IsDark()) { int onB = 1; DwmSetWindowAttribute(h, 20, ref onB, 4); }
+                    int round = 2; DwmSetWindowAttribute(h, 33, ref round, 4); // скруглённые углы
+                    if (Theme.IsDark()) { int on = 1; DwmSetWindowAttribute(h, 20, ref on, 4); }
                 }
                 catch { }
             };
