@@ -40,7 +40,7 @@ namespace PelteTor
             {
                 try
                 {
-                    var h = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+                    var h = new WindowInteropHelper(this).Handle;
                     int round = 2; DwmSetWindowAttribute(h, 33, ref round, 4); // скруглённые углы
                     if (Theme.IsDark()) { int on = 1; DwmSetWindowAttribute(h, 20, ref on, 4); }
                 }
@@ -96,7 +96,7 @@ namespace PelteTor
             var nav = page == "chat" ? NavChat : page == "pc" ? NavPc : page == "remote" ? NavRemote : page == "settings" ? NavSettings : NavHome;
             if (!nav.IsChecked.GetValueOrDefault()) nav.IsChecked = true;
 
-            UIElement shown = page == "home" ? (UIElement)PageHome : page == "lead" ? PageLead : page == "chat" ? PageChat : page == "pc" ? (UIElement)PagePc : page == "remote" ? (UIElement)PageRemote : PageSettings;
+            UIElement shown = page == "home" ? PageHome : page == "lead" ? PageLead : page == "chat" ? PageChat : page == "pc" ? PagePc : page == "remote" ? PageRemote : PageSettings;
             shown.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(180)));
 
             if (page == "chat")
@@ -348,7 +348,7 @@ namespace PelteTor
             var meta = new TextBlock
             {
                 Text = (mine ? Loc.T("you") : Loc.T("master")) + " · " +
-                       (m.At.Date == System.DateTime.Today ? m.At.ToString("HH:mm") : m.At.ToString("dd.MM HH:mm")),
+                       (m.At.Date == DateTime.Today ? m.At.ToString("HH:mm") : m.At.ToString("dd.MM HH:mm")),
                 FontSize = 11,
                 Foreground = (Brush)FindResource("Text3"),
                 Margin = new Thickness(6, 3, 6, 0),
