@@ -459,7 +459,7 @@ namespace PelteTor
             _pcLoaded = true;
             PcStatus.Text = Loc.T("pc_loading");
             try { _pcData = await Task.Run(() => SysInfo.Collect()); }
-            catch { _pcData = new List<KeyValuePair<string, string>>(); _pcLoaded = false; }
+            catch (Exception ex) { App.LogError(ex); _pcData = new List<KeyValuePair<string, string>>(); _pcLoaded = false; }
             PcStatus.Text = _pcLoaded ? "" : Loc.T("pc_error");
             ShowPcRows();
         }
