@@ -465,16 +465,12 @@ namespace PelteTor
         }
 
         private void ShowPcRows() =>
-            PcList.ItemsSource = _pcData.Select(kv =>
+            PcList.ItemsSource = _pcData.Select(kv => new InfoRow
             {
-                string icon;
-                return new InfoRow
-                {
-                    Key = kv.Key,
-                    Label = Loc.T("si_" + kv.Key),
-                    Value = kv.Value,
-                    Icon = SysInfo.Icons.TryGetValue(kv.Key, out icon) ? icon : "\uE946",
-                };
+                Key = kv.Key,
+                Label = Loc.T("si_" + kv.Key),
+                Value = kv.Value,
+                Icon = SysInfo.Icons.TryGetValue(kv.Key, out var icon) ? icon : "\uE946",
             }).ToList();
 
         private void PcRefresh_Click(object s, RoutedEventArgs e) => LoadPc();
